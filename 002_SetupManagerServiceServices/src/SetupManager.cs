@@ -198,17 +198,17 @@ namespace SetupManagerService.Services
                     var checksum = $"SelvaVex_{driverId}_{trackId}_{carId}_{dateTimeFile}";
 
                     var request = new SetupsStorageClient.SetupImportRequest(
-                        GameKey: "iRacing",
-                        DriverID: driverId,
+                        Simulator: "iRacing",
+                        DriverId: driverId,
                         TrackId: trackId,
                         CarId: carId,
-                        DateToken: dateToken,
+                        DateTime: dateToken,
                         UserId: _userId,
                         SetupTypeId: _setupTypeId,
                         BaseTypeId: _baseTypeId,
                         SetupId: _setupId,
-                        Checksum: checksum,
-                        ForceNew: true
+                        SetupDisplayName: checksum,
+                        TriggerSetupMaker: true
                     );
 
 

@@ -268,7 +268,7 @@ namespace SetupManagerService.Services
 			}
 
 			var apiIndex = uri.AbsolutePath.IndexOf("/api/", StringComparison.OrdinalIgnoreCase);
-			var apiPath = apiIndex >= 0 ? uri.AbsolutePath.Substring(0, apiIndex + "/api".Length) : string.Empty;
+			var apiPath = apiIndex >= 0 ? uri.AbsolutePath.Substring(0, apiIndex) : string.Empty;
 			return uri.Scheme + "://" + uri.Authority + apiPath;
 		}
 

@@ -14,6 +14,8 @@ using Microsoft.Extensions.Configuration;
 using TelemetryService.Providers;
 using TelemetryService.Avro;
 using TelemetryService.Helpers;
+using TelemetryService.Hubs;
+using TelemetryService.AutoUpdate;
 
 namespace TelemetryService.Services
 {
