@@ -2,8 +2,8 @@
 // whose simulator is a Windows program. It holds only the members that the telemetry service calls.
 // Start() plays a recorded session from the JSON file named by the IRSDK_SESSION_FILE environment
 // variable: "SessionInfo" as the simulator reports it, then "Keyframes" of { "Time": seconds, "Values": {...} }.
-// A keyframe keeps the values of the one before it unless it sets them again; numbers are interpolated
-// between keyframes, other values are held. The SDK is connected from Start until the last keyframe, then
+// A keyframe keeps the values of the one before it unless it sets them again; a number moves linearly
+// toward the value that the next keyframe sets, other values are held. The SDK is connected from Start until the last keyframe, then
 // disconnected with no telemetry left, as when the simulator closes. With no file it stays disconnected.
 using System.Diagnostics;
 using System.Text.Json;
@@ -25,10 +25,12 @@ namespace HerboldRacing
         return;
 
       var recording = JsonSerializer.Deserialize<RecordedSession>(File.ReadAllText(file));
-      for (int i = 1; i < recording.Keyframes.Count; i++)
+      for (int i = 0; i < recording.Keyframes.Count; i++)
       {
-        foreach (var (key, value) in recording.Keyframes[i - 1].Values)
-          recording.Keyframes[i].Values.TryAdd(key, value);
+        var keyframe = recording.Keyframes[i];
+        keyframe.State = new Dictionary<string, JsonElement>(i == 0 ? keyframe.Values : recording.Keyframes[i - 1].State);
+        foreach (var (key, value) in keyframe.Values)
+          keyframe.State[key] = value;
       }
 
       Data.SessionInfo = recording.SessionInfo;
@@ -58,7 +60,7 @@ namespace HerboldRacing
       var to = keyframes[Math.Min(index + 1, keyframes.Count - 1)];
       var values = new Dictionary<string, object>();
 
-      foreach (var (key, value) in from.Values)
+      foreach (var (key, value) in from.State)
       {
         if (value.ValueKind == JsonValueKind.Number && to.Time > from.Time &&
             to.Values.TryGetValue(key, out var next) && next.ValueKind == JsonValueKind.Number)
@@ -91,6 +93,7 @@ namespace HerboldRacing
     {
       public double Time { get; set; }
       public Dictionary<string, JsonElement> Values { get; set; }
+      public Dictionary<string, JsonElement> State;
     }
   }
 
