@@ -2,8 +2,8 @@
 // whose simulator is a Windows program. It holds only the members that the telemetry service calls.
 // Start() plays a recorded session from the JSON file named by the IRSDK_SESSION_FILE environment
 // variable: "SessionInfo" as the simulator reports it, then "Keyframes" of { "Time": seconds, "Values": {...} }.
-// A keyframe keeps the values of the one before it unless it sets them again; a number moves linearly
-// toward the value that the next keyframe sets, other values are held. The SDK is connected from Start until the last keyframe, then
+// A keyframe keeps the values of the one before it unless it sets them again. A number that two keyframes
+// in a row both set moves linearly between them; every other value is held until a keyframe sets it. The SDK is connected from Start until the last keyframe, then
 // disconnected with no telemetry left, as when the simulator closes. With no file it stays disconnected.
 using System.Diagnostics;
 using System.Text.Json;
@@ -62,7 +62,7 @@ namespace HerboldRacing
 
       foreach (var (key, value) in from.State)
       {
-        if (value.ValueKind == JsonValueKind.Number && to.Time > from.Time &&
+        if (value.ValueKind == JsonValueKind.Number && to.Time > from.Time && from.Values.ContainsKey(key) &&
             to.Values.TryGetValue(key, out var next) && next.ValueKind == JsonValueKind.Number)
         {
           double share = (time - from.Time) / (to.Time - from.Time);

@@ -613,6 +613,7 @@ namespace TelemetryService.Services
 
         public async Task ProcessTelemetryAsync()
         {
+            bool endSession = false;
             await _telemetryLock.WaitAsync();
             try
             {
@@ -793,7 +794,7 @@ namespace TelemetryService.Services
                     {
                         Logger.LogInformation("Race time ended. Finalizing current lap and ending session...");
                         await FinalizeLapEncWithStreams(oldGzStream, oldCryptoStream, oldEncFileStream, new Dictionary<string, object>(), oldEncFilePath);
-                        await EndSessionAsync(_lastSessionTimeRemain);
+                        endSession = true;
                         return;
                     }
                     _currentLap = newLap;
@@ -808,7 +809,7 @@ namespace TelemetryService.Services
                 {
                     Logger.LogInformation("Final lap is nearly complete (LapDistPct >= 0.98). Finalizing lap and ending session...");
                     await ForceFinalizeCurrentLap();
-                    await EndSessionAsync(_lastSessionTimeRemain);
+                    endSession = true;
                     return;
                 }
 
@@ -819,6 +820,9 @@ namespace TelemetryService.Services
             finally
             {
                 _telemetryLock.Release();
+                // EndSessionAsync takes the lock itself, so the session ends once it is released.
+                if (endSession)
+                    await EndSessionAsync(_lastSessionTimeRemain);
             }
         }
 
