@@ -4,6 +4,8 @@
 # http://localhost:5001/telemetry (start run-telemetry.sh first, or it waits for it).
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
+# .NET gives an empty LocalApplicationData path, and so a data folder under the working folder, while it is missing.
+mkdir -p "$HOME/.local/share"
 dotnet build "$root/002_SetupManagerServiceServices/SetupManagerService.csproj" -v q -nologo
 cd "$root/002_SetupManagerServiceServices/bin/Debug/net10.0"
 dotnet SetupManagerService.dll

@@ -6,6 +6,8 @@
 # Files go under RUN_DIR (default /tmp/services-run): ftp/ is the FTP root, *.log the stand-ins' output.
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
+# .NET gives an empty LocalApplicationData path, and so a data folder under the working folder, while it is missing.
+mkdir -p "$HOME/.local/share"
 run=${RUN_DIR:-/tmp/services-run}
 mkdir -p "$run/ftp" "$run/release"
 echo "installer of the telemetry service" > "$run/release/TelemetryServiceSetup.exe"

@@ -3,8 +3,9 @@
 // Start() plays a recorded session from the JSON file named by the IRSDK_SESSION_FILE environment
 // variable: "SessionInfo" as the simulator reports it, then "Keyframes" of { "Time": seconds, "Values": {...} }.
 // A keyframe keeps the values of the one before it unless it sets them again. A number that two keyframes
-// in a row both set moves linearly between them; every other value is held until a keyframe sets it. The SDK is connected from Start until the last keyframe, then
-// disconnected with no telemetry left, as when the simulator closes. With no file it stays disconnected.
+// in a row both set moves linearly between them; every other value is held until a keyframe sets it.
+// Times count from Start: the SDK is connected from the first keyframe until the last, then disconnected,
+// as when the simulator closes, with the last values left in Data. With no file it stays disconnected.
 using System.Diagnostics;
 using System.Text.Json;
 
@@ -40,7 +41,8 @@ namespace HerboldRacing
     private async Task PlayAsync(List<Keyframe> keyframes)
     {
       var clock = Stopwatch.StartNew();
-      Data.Values = ValuesAt(keyframes, 0);
+      await Task.Delay(TimeSpan.FromSeconds(keyframes[0].Time));
+      Data.Values = ValuesAt(keyframes, clock.Elapsed.TotalSeconds);
       IsConnected = true;
 
       while (clock.Elapsed.TotalSeconds < keyframes[^1].Time)
@@ -50,7 +52,6 @@ namespace HerboldRacing
       }
 
       IsConnected = false;
-      Data.Values = new Dictionary<string, object>();
     }
 
     private static Dictionary<string, object> ValuesAt(List<Keyframe> keyframes, double time)
