@@ -45,8 +45,8 @@ public class PracticeThenRaceTests : IClassFixture<PracticeThenRaceRun>
         Assert.Equal("Race ended.", raceEnded.GetProperty("message").GetString());
         Assert.True(raceEnded.GetProperty("timeRemaining").GetDouble() <= 0);
 
-        var records = _run.ReadTopic("iracing.telemetry.session");
-        Assert.Equal(new[] { "start", "end" }, records.Take(2).Select(r => (string)r.Value["Action"]));
+        var records = _run.ReadTopic("iracing.telemetry.session").Where(r => r.Key == $"123456-{Path.GetFileName(SessionFolder)}").ToList();
+        Assert.Equal(new[] { "start", "end" }, records.Select(r => (string)r.Value["Action"]));
         Assert.Equal("Race", records[1].Value["SubSessionName"]);
     }
 }

@@ -163,11 +163,13 @@ public class TelemetryServiceTests
     }
 
     [Fact]
-    public void T13_UpdateCheck_NewerInstallerDownloadedAndStarted()
+    public async Task T13_UpdateCheck_NewerInstallerDownloadedAndStarted()
     {
         Assert.Equal("v1.0.1", (string)Assert.Single(_run.StubReceived("/releases/latest"))["tag_name"]!);
         var installer = Path.Combine(_run.Dir, "tmp", "TelemetryServiceUpdate", "v1.0.1", "TelemetryServiceSetup.exe");
+        var opened = Path.Combine(Path.GetDirectoryName(installer)!, "opened.log");
+        await ServiceRun.WaitUntil(() => File.Exists(opened), 10);
         Assert.Equal("installer", File.ReadAllText(installer));
-        Assert.Equal(installer, File.ReadAllText(Path.Combine(Path.GetDirectoryName(installer)!, "opened.log")).Trim());
+        Assert.Equal(installer, File.ReadAllText(opened).Trim());
     }
 }
