@@ -24,18 +24,22 @@ async Task<JsonObject?> ReadJsonAsync(HttpRequest request)
 bool HasNumbers(JsonObject body, params string[] names) =>
     names.All(n => body[n] is JsonValue v && v.TryGetValue<long>(out _));
 
-// Lap notice, segment notice and car configuration sync.
-async Task<IResult> AcceptNoticeAsync(HttpRequest request, bool checkToken)
+// Every JSON stand-in checks the bearer token (where one is asked for) and the body, then prints the body.
+async Task<(IResult? Error, JsonObject Body)> ReceiveAsync(HttpRequest request, bool checkToken = true)
 {
-    if (checkToken && !Authorized(request)) return Results.Unauthorized();
+    if (checkToken && !Authorized(request)) return (Results.Unauthorized(), null!);
     var body = await ReadJsonAsync(request);
-    if (body == null) return Results.BadRequest(new { error = "malformed JSON body" });
+    if (body == null) return (Results.BadRequest(new { error = "malformed JSON body" }), null!);
     Received.Add(request.Path, body);
-    return Results.Ok(new { received = true });
+    return (null, body);
 }
 
-app.MapPost(config["Stub:LapNoticePath"] ?? "/api/laps/finished", (HttpRequest request) => AcceptNoticeAsync(request, true));
-app.MapPost(config["Stub:SegmentNoticePath"] ?? "/api/track-segments/notify", (HttpRequest request) => AcceptNoticeAsync(request, true));
+// Lap notice, segment notice and car configuration sync (whose client sends no token).
+async Task<IResult> AcceptNoticeAsync(HttpRequest request, bool checkToken) =>
+    (await ReceiveAsync(request, checkToken)).Error ?? Results.Ok(new { received = true });
+
+app.MapPost("/api/laps/finished", (HttpRequest request) => AcceptNoticeAsync(request, true));
+app.MapPost("/api/track-segments/notify", (HttpRequest request) => AcceptNoticeAsync(request, true));
 app.MapPut("/api/simulators/iracing/cars/{carId:int}/configuration/sync", (HttpRequest request) => AcceptNoticeAsync(request, false));
 
 // Schema registry: schemas by id, and the ids registered under each subject.
@@ -107,12 +111,11 @@ var setupIds = new Dictionary<string, Guid>();
 var setupVersions = new Dictionary<Guid, List<Guid>>();
 var setupSessions = new Dictionary<Guid, Guid>();
 
-app.MapPost(config["Stub:SetupsImportPath"] ?? "/api/setups/import", async (HttpRequest request) =>
+app.MapPost("/api/setups/import", async (HttpRequest request) =>
 {
-    if (!Authorized(request)) return Results.Unauthorized();
-    var body = await ReadJsonAsync(request);
-    if (body == null || !HasNumbers(body, "driverId", "trackId", "carId")) return Results.BadRequest(new { error = "malformed import request" });
-    Received.Add(request.Path, body);
+    var (error, body) = await ReceiveAsync(request);
+    if (error != null) return error;
+    if (!HasNumbers(body, "driverId", "trackId", "carId")) return Results.BadRequest(new { error = "driverId, trackId and carId must be numbers" });
     lock (setupIds)
     {
         var key = $"{body["driverId"]}_{body["trackId"]}_{body["carId"]}";
@@ -137,10 +140,8 @@ app.MapPost(config["Stub:SetupsImportPath"] ?? "/api/setups/import", async (Http
 
 app.MapPost("/api/setup-sessions/{id:guid}/cycle/continue", async (Guid id, HttpRequest request) =>
 {
-    if (!Authorized(request)) return Results.Unauthorized();
-    var body = await ReadJsonAsync(request);
-    if (body == null) return Results.BadRequest(new { error = "malformed JSON body" });
-    Received.Add(request.Path, body);
+    var (error, body) = await ReceiveAsync(request);
+    if (error != null) return error;
     lock (setupIds)
     {
         return setupSessions.TryGetValue(id, out var setupId)
@@ -151,10 +152,8 @@ app.MapPost("/api/setup-sessions/{id:guid}/cycle/continue", async (Guid id, Http
 
 app.MapPost("/api/setup-sessions/{id:guid}/close", async (Guid id, HttpRequest request) =>
 {
-    if (!Authorized(request)) return Results.Unauthorized();
-    var body = await ReadJsonAsync(request);
-    if (body == null) return Results.BadRequest(new { error = "malformed JSON body" });
-    Received.Add(request.Path, body);
+    var (error, body) = await ReceiveAsync(request);
+    if (error != null) return error;
     lock (setupIds)
     {
         return setupSessions.Remove(id)

@@ -4,8 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Reflection;
+using System.Text.Json;
 using System.Threading.Tasks;
 using TelemetryService.Helpers;
 
@@ -30,7 +30,7 @@ namespace TelemetryService.AutoUpdate
             using var httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("TelemetryService");
 
-            var release = await httpClient.GetFromJsonAsync<GitHubRelease>(releaseUrl);
+            var release = JsonSerializer.Deserialize<GitHubRelease>(await httpClient.GetStringAsync(releaseUrl));
             var currentVersion = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
             if (release == null || !Version.TryParse(release.tag_name?.TrimStart('v', 'V'), out var latestVersion))
             {
