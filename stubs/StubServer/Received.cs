@@ -1,3 +1,4 @@
+// Part of the stub server stand-in (see Program.cs).
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
