@@ -23,8 +23,9 @@ namespace ServicesTests;
 /// <summary>
 /// One run of the services as the README starts them, each its own process from its build output:
 /// the FTP server, the stub server with the schemas registered, optionally the setup manager, then the
-/// telemetry service playing a recorded session. It records what the hubs' clients and the stand-ins
-/// received, and waits until the run has come to the update check after the simulator closed.
+/// telemetry service playing a recorded session, with the run's own arguments. It records what the hubs'
+/// clients and the stand-ins received, and waits until the run has come to the update check after the
+/// simulator closed.
 /// </summary>
 public class ServiceRun : IAsyncLifetime
 {
@@ -34,13 +35,15 @@ public class ServiceRun : IAsyncLifetime
 
     private readonly string _sessionFile;
     private readonly bool _withSetupManager;
+    private readonly string[] _telemetryArgs;
     private readonly List<Process> _processes = new();
     private readonly ConcurrentQueue<string> _stubOutput = new();
 
-    public ServiceRun(string sessionFile, bool withSetupManager)
+    public ServiceRun(string sessionFile, bool withSetupManager, params string[] telemetryArgs)
     {
         _sessionFile = sessionFile;
         _withSetupManager = withSetupManager;
+        _telemetryArgs = telemetryArgs;
         Dir = Directory.CreateTempSubdirectory("services-run-").FullName;
     }
 
@@ -76,12 +79,13 @@ public class ServiceRun : IAsyncLifetime
         {
             File.Copy(Path.Combine(Root, "stubs", "sample-telemetry.ibt"),
                 Path.Combine(Dir, "home/Documents/iRacing/telemetry/mx5 mx52016_lagunaseca 2024-03-15 19-22-11.ibt"));
-            Start("dotnet", Output("002_SetupManagerServiceServices"), null, "SetupManagerService.dll");
+            // Under a culture whose decimal separator is a comma.
+            Start("env", Output("002_SetupManagerServiceServices"), null, "LC_ALL=pt_BR.UTF-8", "dotnet", "SetupManagerService.dll");
             Collector = await ConnectAsync("http://localhost:5002/collector", "Collector:", "SetupImportCompleted", "PitExitDetected", "UserExitedToMenu");
             await Collector.InvokeAsync("SetSetupIntent", 2, 1, (Guid?)null, "driver-ui");
         }
 
-        Start("dotnet", Output("001_TelemetryService"), null, "TelemetryService.dll");
+        Start("dotnet", Output("001_TelemetryService"), null, _telemetryArgs.Prepend("TelemetryService.dll").ToArray());
         Telemetry = await ConnectAsync("http://localhost:5001/telemetry", "",
             "IRacingConnectionChanged", "ConnectionState", "SessionUpdated", "SubSessionDirectoryUpdated", "ReceiveTelemetry",
             "PitEntryDetected", "PitExitDetected", "UserExitedToMenu", "UserEnteredTrack", "LapFinalized", "RaceEnded", "SessionData");

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Xunit;
 
 namespace ServicesTests;
@@ -12,9 +13,15 @@ public class NoLapRun : ServiceRun
     public NoLapRun() : base(Path.Combine(Root, "tests", "data", "no-lap.json"), withSetupManager: false) { }
 }
 
+public class JoinedThenQualifyRun : ServiceRun
+{
+    // No FTP server listens on port 1.
+    public JoinedThenQualifyRun() : base(Path.Combine(Root, "tests", "data", "joined-then-qualify.json"), withSetupManager: false, "--Ftp:Port=1") { }
+}
+
 /// <summary>
-/// An official event: a practice lap in progress when the race starts, then a race whose time runs out
-/// during lap 3, so that lap is finished and the session ends.
+/// An official event: a practice lap in progress (the last lap time 3.5) when the race starts, then a race
+/// whose time runs out during lap 3, so that lap is finished and the session ends.
 /// </summary>
 public class PracticeThenRaceTests : IClassFixture<PracticeThenRaceRun>
 {
@@ -23,13 +30,22 @@ public class PracticeThenRaceTests : IClassFixture<PracticeThenRaceRun>
     public PracticeThenRaceTests(PracticeThenRaceRun run) => _run = run;
 
     private string SessionFolder => Directory.GetDirectories(Path.Combine(_run.DataFolder, "RaceCrewAI/Data/iRacing/123456/47/67/Sessions"))
-        .Single(d => Directory.Exists(Path.Combine(d, "Race")));
+        .Single(d => Directory.Exists(Path.Combine(d, "Practice")));
+
+    private IEnumerable<int> LapNotices(string subsession) => _run.StubReceived("/api/laps/finished")
+        .Where(n => (string)n["sessionTimestamp"] == Path.GetFileName(SessionFolder) && (string)n["subsession"] == subsession)
+        .Select(n => (int)n["lapNumber"]!);
 
     [Fact]
     public void T8_SubSessionChange_LapFinalizedNewFolderSessionUpdatedAgain()
     {
-        Assert.EndsWith("{\"LapTime\": 4.2}]", ServiceRun.DecryptGzip(Path.Combine(SessionFolder, "Practice/Lap_1/Lap_1.enc.gz")));
+        Assert.EndsWith("{\"LapTime\": 3.5}]", ServiceRun.DecryptGzip(Path.Combine(SessionFolder, "Practice/Lap_1/Lap_1.enc.gz")));
+        Assert.Equal(new[] { 1 }, LapNotices("Practice"));
         Assert.True(Directory.Exists(Path.Combine(SessionFolder, "Race/Lap_1")));
+
+        // The race's laps are weighed against the race's records, not the faster practice.
+        var records = File.ReadAllText(Path.Combine(_run.DataFolder, "RaceCrewAI/Data/iRacing/123456/BestLapRecords/Race/BestLapRecords.json"));
+        Assert.Equal(3.9, JsonDocument.Parse(records).RootElement.GetProperty("47_67").GetDouble(), 3);
 
         var subsessions = _run.Received("SessionUpdated").Select(p => p.GetProperty("subsession").GetString()).Distinct();
         Assert.Equal(new[] { "Practice", "Race" }, subsessions);
@@ -40,6 +56,7 @@ public class PracticeThenRaceTests : IClassFixture<PracticeThenRaceRun>
     {
         Assert.EndsWith("{\"LapTime\": 3.92}]", ServiceRun.DecryptGzip(Path.Combine(SessionFolder, "Race/Lap_3/Lap_3.enc.gz")));
         Assert.False(Directory.Exists(Path.Combine(SessionFolder, "Race/Lap_4")));
+        Assert.Equal(new[] { 1, 2, 3 }, LapNotices("Race"));
 
         var raceEnded = _run.Received("RaceEnded").First();
         Assert.Equal("Race ended.", raceEnded.GetProperty("message").GetString());
@@ -65,5 +82,33 @@ public class NoLapTests : IClassFixture<NoLapRun>
         Assert.Equal(new[] { "start", "end" }, records.Select(r => (string)r.Value["Action"]));
         Assert.Equal("TestDrive", records[1].Value["SubSessionName"]);
         Assert.Empty(Directory.GetDirectories(Path.Combine(_run.DataFolder, "RaceCrewAI/Data/iRacing/123456/47/67/Sessions")));
+    }
+}
+
+/// <summary>
+/// A practice joined during lap 3 while the FTP server is unreachable, then a qualifying in which no lap
+/// is completed before the simulator closes.
+/// </summary>
+public class JoinedThenQualifyTests : IClassFixture<JoinedThenQualifyRun>
+{
+    private readonly JoinedThenQualifyRun _run;
+
+    public JoinedThenQualifyTests(JoinedThenQualifyRun run) => _run = run;
+
+    private string SessionFolder => Directory.GetDirectories(Path.Combine(_run.DataFolder, "RaceCrewAI/Data/iRacing/123456/47/67/Sessions")).Single();
+
+    [Fact]
+    public void T6_LapRecording_JoinedLapRecordedButNotAnnouncedWhenItsUploadFails()
+    {
+        Assert.EndsWith("{\"LapTime\": 4.05}]", ServiceRun.DecryptGzip(Path.Combine(SessionFolder, "Practice/Lap_3/Lap_3.enc.gz")));
+        Assert.Empty(_run.StubReceived("/api/laps/finished"));
+        Assert.Empty(_run.StubReceived("/api/track-segments/notify"));
+    }
+
+    [Fact]
+    public void T10_SessionEnd_FolderKeptWhenAnEarlierSubSessionCompletedALap()
+    {
+        Assert.True(Directory.Exists(Path.Combine(SessionFolder, "Qualify")));
+        Assert.True(File.Exists(Path.Combine(SessionFolder, "Practice/Lap_4/Lap_4.enc.gz")));
     }
 }

@@ -8,7 +8,8 @@ namespace ServicesTests;
 /// <summary>
 /// The setup manager's jobs, in the sample session's run: it was started before the telemetry service,
 /// got the setup intent (2, 1, no setup id, "driver-ui") through the CollectorHub, and the telemetry file
-/// "mx5 mx52016_lagunaseca 2024-03-15 19-22-11.ibt" lay in ~/Documents/iRacing/telemetry.
+/// "mx5 mx52016_lagunaseca 2024-03-15 19-22-11.ibt" lay in ~/Documents/iRacing/telemetry. It runs under
+/// the pt-BR culture, whose decimal separator is a comma.
 /// </summary>
 [Collection("sample session")]
 public class SetupManagerServiceTests
@@ -34,7 +35,8 @@ public class SetupManagerServiceTests
     {
         var local = ServiceRun.DecryptGzip(Path.Combine(_run.DataFolder, "SelvaVex/Data/iRacing/123456/47/67/Setups", SetupName + ".enc"));
         var setup = JsonDocument.Parse(local).RootElement;
-        Assert.Equal("172 kPa", setup.GetProperty("CarSetup").GetProperty("LeftFront").GetProperty("StartingPressure").GetString());
+        Assert.Equal("172 kPa", setup.GetProperty("CarSetup").GetProperty("Tires").GetProperty("LeftFront").GetProperty("StartingPressure").GetString());
+        Assert.Equal(3.6, setup.GetProperty("WeekendInfo").GetProperty("TrackLength").GetDouble());
         Assert.Equal(67, setup.GetProperty("DriverInfo").GetProperty("Initials").GetProperty("CarID").GetInt32());
 
         var remote = Path.Combine(_run.FtpFolder, "Data/iRacing/123456/47/67/Setups", SetupName);

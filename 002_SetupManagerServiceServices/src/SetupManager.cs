@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Buffers.Text;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -272,16 +273,18 @@ namespace SetupManagerService.Services
                     var sectionData = new Dictionary<string, object>();
                     data[sectionName] = sectionData;
 
-                    string sectionContent = Regex.Replace(section, @"^\w+Info:|\w+Options:|\w+Setup:|\w+WeekendOptions:", "").Trim();
+                    string sectionContent = Regex.Replace(section, @"^(\w+Info:|\w+Options:|\w+Setup:|\w+WeekendOptions:)", "").Trim('\r', '\n');
                     string[] lines = sectionContent.Split('\n');
                     Stack<Dictionary<string, object>> stack = new Stack<Dictionary<string, object>>();
+                    Stack<int> indents = new Stack<int>(); // indentation of the key that opened each level
                     stack.Push(sectionData);
+                    indents.Push(-1);
 
                     foreach (var line in lines)
                     {
                         if (string.IsNullOrWhiteSpace(line))
                         {
-                            if (stack.Count > 1) stack.Pop();
+                            if (stack.Count > 1) { stack.Pop(); indents.Pop(); }
                             continue;
                         }
 
@@ -292,19 +295,21 @@ namespace SetupManagerService.Services
                             var parts = line.Split(new[] { ':' }, 2);
                             string key = parts[0].Trim();
                             string value = parts.Length > 1 ? parts[1].Trim() : null;
+                            int indent = line.Length - line.TrimStart(' ', '-').Length;
+                            while (indent <= indents.Peek()) { stack.Pop(); indents.Pop(); }
 
                             if (string.IsNullOrEmpty(value))
                             {
-                                if (stack.Count > 1) stack.Pop();
                                 var newLevel = new Dictionary<string, object>();
                                 stack.Peek()[key] = newLevel;
                                 stack.Push(newLevel);
+                                indents.Push(indent);
                             }
                             else
                             {
-                                if (int.TryParse(value, out int intVal))
+                                if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int intVal))
                                     stack.Peek()[key] = intVal;
-                                else if (double.TryParse(value.Replace(" km", "").Replace(" m", "").Replace(" C", "").Replace(" %", "").Replace(" kph", "").Replace(" Hg", ""), out double doubleVal))
+                                else if (double.TryParse(value.Replace(" km", "").Replace(" m", "").Replace(" C", "").Replace(" %", "").Replace(" kph", "").Replace(" Hg", ""), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double doubleVal))
                                     stack.Peek()[key] = doubleVal;
                                 else
                                     stack.Peek()[key] = value;
@@ -526,8 +531,14 @@ namespace SetupManagerService.Services
 
             SignalRClientService signalRService = new SignalRClientService("http://localhost:5001/telemetry", _setupHubContext);
             await InitializeSignalR(signalRService);
-            await _setupManager.startServiceIbtFileParser(stoppingToken, signalRService);
-            await CloseSignalR(signalRService);
+            try
+            {
+                await _setupManager.startServiceIbtFileParser(stoppingToken, signalRService);
+            }
+            finally
+            {
+                await CloseSignalR(signalRService);
+            }
 
             Logger.LogInformation("IRacing Setup Manager Service is stopping.");
         }

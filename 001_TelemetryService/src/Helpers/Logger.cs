@@ -70,7 +70,7 @@ namespace TelemetryService.Helpers
 
     public static void LogWarning(Exception ex, string message)
     {
-      Log("[ERROR] " + message + " Exception: " + ex.ToString());
+      Log("[WARN] " + message + " Exception: " + ex.ToString());
     }
 
     // Log Error

@@ -43,9 +43,8 @@ namespace TelemetryService.Helpers
         return "Unknown";
       }
 
-      // This returns the ToString of the TelemetryDataProperties entry itself rather than a typed
-      // GetX read. A null entry also yields "Unknown".
-      var value = data.TelemetryDataProperties[key];
+      // The value is read untyped and returned as text. A null value also yields "Unknown".
+      var value = data.GetValue(key);
       return value?.ToString() ?? "Unknown";
     }
 

@@ -593,7 +593,7 @@ namespace TelemetryService.Services
                     rawLap = rawSdkLap;
             }
 
-            return lastValidLap;
+            return rawLap;
         }
 
         private float GetUserScaledSteeringAngle(IRacingSdkData telemetry)
@@ -728,7 +728,7 @@ namespace TelemetryService.Services
                 if (!float.TryParse(snap["Speed"]?.ToString(), out float currentSpeed))
                     currentSpeed = 0f;
 
-                float speedInKmH = currentSpeed * 3.6f;
+                float speedInKmH = currentSpeed;
 
                 if (speedInKmH < 1f)
                 {
@@ -1078,12 +1078,12 @@ namespace TelemetryService.Services
 
             _isSessionActive = true;
             _carConfigSynced = false;
+            _hasCompletedLap = false;
         }
 
         private void ResetSessionFlags()
         {
             _sessionFinishedButStillInLap = false;
-            _hasCompletedLap = false;
             _wasOnPitRoad = false;
             _backwardDistanceTraveled = 0f;
             _previousLapDistPct = 0f;
@@ -1094,6 +1094,7 @@ namespace TelemetryService.Services
             _lastValidLap = 0;
             _lastWrittenLapDist = null;
             _lapStartTime = DateTime.UtcNow;
+            _bestLapRecordsFilePath = null;
         }
 
         private void NotifySubSessionDirectoryAsync()
@@ -1241,6 +1242,8 @@ namespace TelemetryService.Services
             }
 
             float stableLapTime = 0f;
+            // A lap change has already advanced _currentLap; the other callers finalize the lap in progress.
+            int finalizedLap = snap.Count > 0 ? _currentLap - 1 : _currentLap;
 
             try
             {
@@ -1275,10 +1278,10 @@ namespace TelemetryService.Services
                 await gzStream.WriteAsync(Encoding.UTF8.GetBytes(footer), 0, footer.Length);
                 await _signalRHub.Clients.All.SendAsync("LapFinalized", new
                 {
-                    Lap = stableLapTime > 0f ? _currentLap - 1 : _currentLap,
+                    Lap = finalizedLap,
                     LapTime = stableLapTime > 0f ? stableLapTime : -1f
                 });
-                Logger.LogInformation($"Sent 'LapFinalized' signal: Lap={_currentLap}, LapTime={(stableLapTime > 0f ? stableLapTime : -1f):F3}s");
+                Logger.LogInformation($"Sent 'LapFinalized' signal: Lap={finalizedLap}, LapTime={(stableLapTime > 0f ? stableLapTime : -1f):F3}s");
 
                 await gzStream.WriteAsync(Encoding.UTF8.GetBytes("]"), 0, 1);
                 await gzStream.FlushAsync();
@@ -1294,7 +1297,7 @@ namespace TelemetryService.Services
                     Path.GetFileNameWithoutExtension(encFilePath) + ".enc.gz");
 
                 File.Move(encFilePath, finalEncFile);
-                Logger.LogInformation($"Finalized lap file: {finalEncFile}, Lap={_currentLap}");
+                Logger.LogInformation($"Finalized lap file: {finalEncFile}, Lap={finalizedLap}");
 
                 var subfolderToDelete = Path.Combine(
                     Path.GetDirectoryName(encFilePath),
@@ -1319,7 +1322,7 @@ namespace TelemetryService.Services
                     if (isNewBestLap)
                     {
                         _bestLapTime = stableLapTime;
-                        _bestLapNumber = _currentLap - 1;
+                        _bestLapNumber = finalizedLap;
 
                         var bestLapGzFile = Path.Combine(
                             Path.GetDirectoryName(finalEncFile),
@@ -1328,7 +1331,7 @@ namespace TelemetryService.Services
 
                         await DecryptBestLapFile(finalEncFile, bestLapGzFile);
 
-                        await UpdateBestLapFile(finalEncFile, stableLapTime, _currentLap);
+                        await UpdateBestLapFile(finalEncFile, stableLapTime, finalizedLap);
 
                         await UpdateBestLapRecord(_cachedTrackId, _cachedCarId, stableLapTime);
 
@@ -1352,8 +1355,8 @@ namespace TelemetryService.Services
                     bool pb = bestlapUpdated && bestlapUploaded;
 
                     string code = "iRacing";
-                    await _lapNotifier.NotifyLapFinishedAsync(code, iracingId, _cachedTrackId, _cachedCarId, sessionTimestamp, _currentSubSessionType, _currentLap - 1, pb);
-                    await _segmentNotifier.SendSegmentNotificationAsync(code, iracingId, _cachedTrackId, _cachedCarId, sessionTimestamp, _currentSubSessionType, _currentLap - 1);
+                    await _lapNotifier.NotifyLapFinishedAsync(code, iracingId, _cachedTrackId, _cachedCarId, sessionTimestamp, _currentSubSessionType, finalizedLap, pb);
+                    await _segmentNotifier.SendSegmentNotificationAsync(code, iracingId, _cachedTrackId, _cachedCarId, sessionTimestamp, _currentSubSessionType, finalizedLap);
                 }
                 else
                 {
@@ -1408,34 +1411,36 @@ namespace TelemetryService.Services
                 }
             }
 
-            await SendFilesViaFTPAsync(plainGzPath);
+            bool uploaded = await SendFilesViaFTPAsync(plainGzPath);
 
             try { File.Delete(plainGzPath); }
             catch (Exception ex)
             {
                 Logger.LogWarning("Could not delete temporary file " + plainGzPath + ": " + ex.Message);
             }
-            return true;
+            return uploaded;
         }
 
-        private async Task SendFilesViaFTPAsync(string filePath)
+        private async Task<bool> SendFilesViaFTPAsync(string filePath)
         {
             try
             {
                 Logger.LogInformation("Uploading via FTP: " + filePath);
                 string remotePath = Path.Combine("Data", Path.GetRelativePath(_storagePath, filePath)).Replace("\\", "/");
 
-                await _ftpUploader.UploadFileAsync(filePath, remotePath);
+                return await _ftpUploader.UploadFileAsync(filePath, remotePath);
             }
             catch (Exception ex)
             {
                 if (ex.Message.Contains("425"))
                 {
                     Logger.LogWarning("FTP error 425 (data connection issue), but file was likely sent: " + ex.Message);
+                    return true;
                 }
                 else
                 {
                     Logger.LogError(ex, "FTP upload failed for file " + filePath);
+                    return false;
                 }
             }
         }

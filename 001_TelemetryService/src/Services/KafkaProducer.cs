@@ -27,6 +27,7 @@ namespace TelemetryService.Services
   {
     private readonly IProducer<string, TelemetrySession> _sessionProducer;
     private readonly IProducer<string, TelemetryRawSnapshot> _rawSnapshotProducer;
+    private readonly CachedSchemaRegistryClient _schemaRegistry;
 
 
     // ---------------------------------------------------------
@@ -49,7 +50,7 @@ namespace TelemetryService.Services
 
 
       var registryConfig = new SchemaRegistryConfig { Url = schemaRegistryUrl };
-      var schemaRegistry = new CachedSchemaRegistryClient(registryConfig);
+      var schemaRegistry = _schemaRegistry = new CachedSchemaRegistryClient(registryConfig);
 
       // The subject comes from the topic name, for example "telemetry.raw-value". With
       // auto-registration off and UseLatestVersion on, a schema must already be registered under
@@ -132,13 +133,15 @@ namespace TelemetryService.Services
     // ---------------------------------------------------------
     public void Dispose()
     {
-      // Each Flush waits up to 2 s, so disposal can take about 4 s. The finally block disposes
-      // both producers even if a flush throws.
+      // Each Flush waits up to 2 s, so disposal can take about 4 s, and returns how many messages
+      // are still undelivered. The finally block disposes both producers and the schema registry
+      // client even if a flush throws.
       try
       {
         TimeSpan ts = TimeSpan.FromSeconds(2);
-        _sessionProducer.Flush(ts);
-        _rawSnapshotProducer.Flush(ts);
+        int undelivered = _sessionProducer.Flush(ts) + _rawSnapshotProducer.Flush(ts);
+        if (undelivered > 0)
+          Logger.LogWarning($"Flush timeout exceeded; {undelivered} Avro messages may have been lost.");
       }
       catch (Exception e)
       {
@@ -148,6 +151,7 @@ namespace TelemetryService.Services
       {
         _sessionProducer.Dispose();
         _rawSnapshotProducer.Dispose();
+        _schemaRegistry.Dispose();
       }
     }
   }
