@@ -59,7 +59,7 @@ namespace TelemetryService.Helpers
 
       // The value is read as a float and widened, so it keeps only float precision, about 7
       // significant digits.
-      return Convert.ToDouble(data.GetFloat(key));
+      return data.GetFloat(key);
     }
 
     // Get a boolean value or return false if the key doesn't exist

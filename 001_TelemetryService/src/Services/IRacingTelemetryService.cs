@@ -214,7 +214,7 @@ namespace TelemetryService.Services
             };
 
             await _signalRHub.Clients.All.SendAsync("SessionData", sessionData);
-            NotifySubSessionDirectoryAsync();
+            NotifySubSessionDirectory();
 
             Logger.LogInformation("SessionData sent to clients.");
         }
@@ -657,7 +657,7 @@ namespace TelemetryService.Services
                 var rawSnapshot = new TelemetryRawSnapshot
                 {
                     Simulator = "iracing",
-                    SimulatorDriverId = _cachediRacingId.ToString(),
+                    SimulatorDriverId = _cachediRacingId,
                     TrackId = int.Parse(_cachedTrackId),
                     CarId = int.Parse(_cachedCarId),
                     SessionStamp = _currentSessionTimestamp,
@@ -728,9 +728,7 @@ namespace TelemetryService.Services
                 if (!float.TryParse(snap["Speed"]?.ToString(), out float currentSpeed))
                     currentSpeed = 0f;
 
-                float speedInKmH = currentSpeed;
-
-                if (speedInKmH < 1f)
+                if (currentSpeed < 1f)
                 {
                     if ((DateTime.UtcNow - _lastMovementTime).TotalSeconds > 120)
                     {
@@ -758,8 +756,6 @@ namespace TelemetryService.Services
                 }
                 if (newLap < 0 || newLap > 9999)
                     newLap = _currentLap;
-
-                int oldLap = newLap;
 
                 float lapDistPct;
                 if (!float.TryParse(snap["LapDistPct"]?.ToString(), out lapDistPct))
@@ -1062,7 +1058,7 @@ namespace TelemetryService.Services
             var setupFolder = Path.Combine(basePath, "Setups");
             Directory.CreateDirectory(setupFolder);
 
-            var o = new TelemetrySession
+            var sessionRecord = new TelemetrySession
             {
                 SessionKey = $"{_cachediRacingId}-{_currentSessionTimestamp}",
                 Simulator = "iRacing",
@@ -1074,7 +1070,7 @@ namespace TelemetryService.Services
                 Action = "start"
             };
 
-            await _kafkaProducer.ProduceSessionAsync(o.SessionKey, o);
+            await _kafkaProducer.ProduceSessionAsync(sessionRecord.SessionKey, sessionRecord);
 
             _isSessionActive = true;
             _carConfigSynced = false;
@@ -1097,7 +1093,7 @@ namespace TelemetryService.Services
             _bestLapRecordsFilePath = null;
         }
 
-        private void NotifySubSessionDirectoryAsync()
+        private void NotifySubSessionDirectory()
         {
             try
             {
@@ -1150,7 +1146,7 @@ namespace TelemetryService.Services
             string currentContext = $"{_cachedTrackId}_{_cachedCarId}_{_cachedSubsession}";
             if (_lastNotifiedSubSessionContext != currentContext)
             {
-                NotifySubSessionDirectoryAsync();
+                NotifySubSessionDirectory();
                 _lastNotifiedSubSessionContext = currentContext;
             }
 
@@ -1342,8 +1338,7 @@ namespace TelemetryService.Services
                         await _signalRHub.Clients.All.SendAsync("BestLapUpdated");
                         Logger.LogInformation($"BestLapUpdated signal sent to frontend.");
 
-                        bool ok = await SendBestLapToFTP(finalEncFile, null);
-                        bestlapUploaded = ok;
+                        bestlapUploaded = await SendBestLapToFTP(finalEncFile, null);
                     }
                 }
 
@@ -1354,9 +1349,9 @@ namespace TelemetryService.Services
 
                     bool pb = bestlapUpdated && bestlapUploaded;
 
-                    string code = "iRacing";
-                    await _lapNotifier.NotifyLapFinishedAsync(code, iracingId, _cachedTrackId, _cachedCarId, sessionTimestamp, _currentSubSessionType, finalizedLap, pb);
-                    await _segmentNotifier.SendSegmentNotificationAsync(code, iracingId, _cachedTrackId, _cachedCarId, sessionTimestamp, _currentSubSessionType, finalizedLap);
+                    string simulatorName = "iRacing";
+                    await _lapNotifier.NotifyLapFinishedAsync(simulatorName, iracingId, _cachedTrackId, _cachedCarId, sessionTimestamp, _currentSubSessionType, finalizedLap, pb);
+                    await _segmentNotifier.SendSegmentNotificationAsync(simulatorName, iracingId, _cachedTrackId, _cachedCarId, sessionTimestamp, _currentSubSessionType, finalizedLap);
                 }
                 else
                 {
@@ -1389,11 +1384,11 @@ namespace TelemetryService.Services
                 try
                 {
                     using var encFs = new FileStream(encFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    using var aesLocal = System.Security.Cryptography.Aes.Create();
-                    aesLocal.Key = System.Text.Encoding.UTF8.GetBytes(_encryptionKey);
+                    using var aesLocal = Aes.Create();
+                    aesLocal.Key = Encoding.UTF8.GetBytes(_encryptionKey);
                     aesLocal.IV = new byte[16];
                     using var decryptor = aesLocal.CreateDecryptor();
-                    using var crypto = new System.Security.Cryptography.CryptoStream(encFs, decryptor, System.Security.Cryptography.CryptoStreamMode.Read);
+                    using var crypto = new CryptoStream(encFs, decryptor, CryptoStreamMode.Read);
                     using var plainFs = new FileStream(plainGzPath, FileMode.Create, FileAccess.Write);
 
                     await crypto.CopyToAsync(plainFs);
@@ -1451,7 +1446,7 @@ namespace TelemetryService.Services
             {
                 _isSessionActive = false;
 
-                var o = new TelemetrySession
+                var sessionRecord = new TelemetrySession
                 {
                     SessionKey = $"{_cachediRacingId}-{_currentSessionTimestamp}",
                     Simulator = "iRacing",
@@ -1463,7 +1458,7 @@ namespace TelemetryService.Services
                     Action = "end"
                 };
 
-                await _kafkaProducer.ProduceSessionAsync(o.SessionKey, o);
+                await _kafkaProducer.ProduceSessionAsync(sessionRecord.SessionKey, sessionRecord);
 
                 Logger.LogInformation("EndSessionAsync => Finalizing current lap and checking for race completion...");
 

@@ -50,7 +50,7 @@ namespace TelemetryService.Services
 
 
       var registryConfig = new SchemaRegistryConfig { Url = schemaRegistryUrl };
-      var schemaRegistry = _schemaRegistry = new CachedSchemaRegistryClient(registryConfig);
+      _schemaRegistry = new CachedSchemaRegistryClient(registryConfig);
 
       // The subject comes from the topic name, for example "telemetry.raw-value". With
       // auto-registration off and UseLatestVersion on, a schema must already be registered under
@@ -66,13 +66,13 @@ namespace TelemetryService.Services
       // build session producer:
       _sessionProducer = new ProducerBuilder<string, TelemetrySession>(config)
          .SetKeySerializer(Serializers.Utf8)
-      .SetValueSerializer(new AvroSerializer<TelemetrySession>(schemaRegistry, serializerConfig))
+      .SetValueSerializer(new AvroSerializer<TelemetrySession>(_schemaRegistry, serializerConfig))
       .Build();
 
       // build raw snapshot producer:
       _rawSnapshotProducer = new ProducerBuilder<string, TelemetryRawSnapshot>(config)
         .SetKeySerializer(Serializers.Utf8)
-        .SetValueSerializer(new AvroSerializer<TelemetryRawSnapshot>(schemaRegistry, serializerConfig))
+        .SetValueSerializer(new AvroSerializer<TelemetryRawSnapshot>(_schemaRegistry, serializerConfig))
         .Build();
     }
 
