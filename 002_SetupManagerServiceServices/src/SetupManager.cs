@@ -186,7 +186,7 @@ namespace SetupManagerService.Services
             Logger.LogInformation("JSON saved at " + _jsonSetupPath);
             var uploaded = await UploadJsonSetupAsync();
 
-            // 3) Dispara o import no serviço de setups (SetupMaker/SessionBanco) via HTTP
+            // Dispara o import no serviço de setups (SetupMaker/SessionBanco) via HTTP
             var enableImport = _configuration.GetValue<bool>("Features:EnableStoreSetupDB", defaultValue: false);
             if (enableImport && uploaded)
             {
@@ -196,7 +196,7 @@ namespace SetupManagerService.Services
                     var trackId = SetupImportConverters.SafeToInt(_trackId);
                     var carId = SetupImportConverters.SafeToInt(_carId);
                     var dateToken = SetupImportConverters.NormalizeDateToken(dateTimeFile);
-                    var checksum = $"SelvaVex_{driverId}_{trackId}_{carId}_{dateTimeFile}";
+                    var setupDisplayName = $"SelvaVex_{driverId}_{trackId}_{carId}_{dateTimeFile}";
 
                     var request = new SetupsStorageClient.SetupImportRequest(
                         Simulator: "iRacing",
@@ -208,7 +208,7 @@ namespace SetupManagerService.Services
                         SetupTypeId: _setupTypeId,
                         BaseTypeId: _baseTypeId,
                         SetupId: _setupId,
-                        SetupDisplayName: checksum,
+                        SetupDisplayName: setupDisplayName,
                         TriggerSetupMaker: true
                     );
 
@@ -252,7 +252,7 @@ namespace SetupManagerService.Services
 
             await UploadIbtAsync(ibtPath);
 
-            return (jsonContent);
+            return jsonContent;
         }
 
         //------------------------------ Additional Methods ------------------------------//
@@ -384,9 +384,9 @@ namespace SetupManagerService.Services
                 Logger.LogError(cex, "Failed to decrypt JSON. Check EncryptionKey and file integrity.");
                 return false;
             }
-            catch (InvalidDataException idx)
+            catch (InvalidDataException idex)
             {
-                Logger.LogError(idx, "Decompressed content is invalid. Encrypted file may be corrupted.");
+                Logger.LogError(idex, "Decompressed content is invalid. Encrypted file may be corrupted.");
                 return false;
             }
             catch (JsonException jex)
@@ -461,7 +461,7 @@ namespace SetupManagerService.Services
             try
             {
                 Logger.LogInformation("Compressing IBT before upload (Zstandard): " + ibtLocalPath);
-                var compressedPath = IbtCompressionHelper.CompressToZstd(ibtLocalPath, gzipLevel: 9);
+                var compressedPath = IbtCompressionHelper.CompressToZstd(ibtLocalPath, compressionLevel: 9);
 
                 var remotePath = Path.Combine(
                     "Data",

@@ -231,8 +231,7 @@ namespace SetupManagerService.Services
 					Logger.LogInformation("SetupsStorage " + operation + " OK.");
 					// The OK log comes before deserialization. A body that fails to parse
 					// therefore logs OK and then an unexpected error, and default is returned.
-					var responseResult = await resp.Content.ReadFromJsonAsync<TResponse>(ct);
-					return responseResult;
+					return await resp.Content.ReadFromJsonAsync<TResponse>(ct);
 				}
 
 				var body = await SafeReadAsync(resp, ct);
@@ -295,8 +294,7 @@ namespace SetupManagerService.Services
 		{
 			try
 			{
-				var text = await resp.Content.ReadAsStringAsync(ct);
-				return text;
+				return await resp.Content.ReadAsStringAsync(ct);
 			}
 			catch
 			{

@@ -10,13 +10,13 @@ namespace SetupManagerService.Helpers
         /// Compresses the file with Zstandard at the given level into a temporary .zst file and
         /// returns its path; the caller deletes it.
         /// </summary>
-        public static string CompressToZstd(string path, int gzipLevel)
+        public static string CompressToZstd(string path, int compressionLevel)
         {
             var compressedPath = Path.Combine(Path.GetTempPath(), $"{Path.GetFileNameWithoutExtension(path)}_{Guid.NewGuid():N}.zst");
 
             using var input = File.OpenRead(path);
             using var output = File.Create(compressedPath);
-            using var compressor = new CompressionStream(output, gzipLevel);
+            using var compressor = new CompressionStream(output, compressionLevel);
             input.CopyTo(compressor);
 
             return compressedPath;
